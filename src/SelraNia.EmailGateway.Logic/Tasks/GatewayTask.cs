@@ -13,6 +13,7 @@ using SelraNia.Common.Logging;
 using SelraNia.Common.Types;
 using SelraNia.Common.Utilities;
 using SelraNia.EmailGateway.Logic.Email;
+using SelraNia.EmailGateway.Logic.Errors;
 using SelraNia.EmailGateway.Logic.Mailbox;
 using SelraNia.EmailGateway.Logic.Tools;
 using SelraNia.Server.Data;

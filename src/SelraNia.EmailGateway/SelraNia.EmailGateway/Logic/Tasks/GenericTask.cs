@@ -159,7 +159,7 @@ namespace SelraNia.EmailGateway.Logic.Tasks
                         ConnectionContext.GetDistributionCollection().Add(itemID, eventType, previousStatus, false, MessageFromUsers);
                         try
                         {
-                            DocCommands.SetIsReadItem(session.UserId, session.ItemId);
+                            DocCommands.SetIsReadItem(session == null ? mailbox.DefaultUserId : session.UserId, itemID);
                         }
                         catch (Exception isReadEx)
                         {

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using SelraNia.Common.Entities;
 using SelraNia.EmailGateway.Logic.Email;
+using SelraNia.EmailGateway.Logic.Errors;
 using SelraNia.EmailGateway.Logic.Properties;
 using SelraNia.Common.Logging;
 using System.Globalization;

@@ -114,6 +114,20 @@ namespace SelraNia.EmailGateway.Logic.Tools
     }
 
     /*
+     * Function:    ReadSettings<T>
+     * 
+     * Reads a configuration parameter of a configuration file and converts to indicated type.
+     * 
+     * Returns:
+     * 
+     *   The configuration value converted to type T, or the type's default value if not found.
+     */
+    public static T ReadSettings<T>(String configPath, String key)
+    {
+      return ReadSettings<T>(configPath, key, default(T));
+    }
+
+    /*
      * Function:    ReadSettings
      * 
      * Reads a configuration parameter and converts to <bool> type.
