@@ -122,8 +122,8 @@ namespace SelraNia.Server.Logic {
                 TemplateID = details.TemplateID,
                 Status = details.SaveAsDraft ? StatusEnum.None : StatusEnum.NotStarted,
                 Reference = details.Reference,
-                Recipients = details.ToRecipients,
-                Viewers = details.CcRecipients ?? new long[0],
+                Recipients = details.ToRecipients.Distinct().ToArray(),
+                Viewers = (details.CcRecipients ?? new long[0]).Distinct().ToArray(),
                 CustomFields = (fields ?? new CustomFieldStruct[0]).ToList(),
                 Details = details
             };
