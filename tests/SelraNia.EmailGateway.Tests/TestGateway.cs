@@ -85,7 +85,7 @@ namespace SelraNia.EmailGateway.Tests
 
         public static string[] Mails()
         {
-            return Directory.GetFiles(Maildir, "*", SearchOption.AllDirectories);
+            return Directory.GetFiles(Path.Combine(Maildir, "new")).Concat(Directory.GetFiles(Path.Combine(Maildir, "cur"))).ToArray();
         }
 
         /// <summary>
