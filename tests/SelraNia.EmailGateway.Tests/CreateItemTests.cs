@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Types;
+using SelraNia.EmailGateway.Logic.Tasks;
 using SelraNia.Server;
 using Xunit;
 
@@ -56,6 +57,16 @@ namespace SelraNia.EmailGateway.Tests
             Doc task = Assert.Single(TestGateway.Created());
             Assert.Equal(501, task.TemplateID);
             Assert.Equal("From the mailbox", task.CustomFields.Single(x => x.FieldID == 101).StringValue);
+
+            // The parameters' To users join the mailbox's RecipientsIds for their own mail only.
+            TestGateway.Deliver(TestGateway.Mail("dana@example.com", "First", "<p>1</p>", files: ("params.csv", TestGateway.Bytes("to=ron"))));
+            IGatewayTask gateway = TestGateway.Task(TestGateway.Mailbox(("RecipientsIds", "11")));
+            gateway.Run();
+            TestGateway.Deliver(TestGateway.Mail("dana@example.com", "Second", "<p>2</p>"));
+            gateway.Run();
+
+            Assert.Equal(new long[] { 11, 14 }, TestGateway.Created().Single(x => x.Subject.StartsWith("First")).Recipients);
+            Assert.Equal(new long[] { 11 }, TestGateway.Created().Single(x => x.Subject.StartsWith("Second")).Recipients);
         }
 
         [Fact]

@@ -359,7 +359,7 @@ namespace SelraNia.EmailGateway.Logic.Tasks
                 }
 
                 var to = mailbox.RecipientsIds.Count > 0
-                         ? mailbox.RecipientsIds
+                         ? new List<long>(mailbox.RecipientsIds)
                          : (templateUsers != null ? templateUsers : new List<long>());
 
                 if (attachTaskSystemFieldValues.ContainsKey(TO))
