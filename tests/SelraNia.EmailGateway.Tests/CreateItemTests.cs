@@ -47,6 +47,7 @@ namespace SelraNia.EmailGateway.Tests
             Doc draft = Assert.Single(TestGateway.Created());
             Assert.True(draft.Details.SaveAsDraft);
             Assert.StartsWith("Invalid input parameters", draft.DescriptionHtml);
+            Assert.Equal("params.csv", Assert.Single(draft.Attachments).Name);
             Assert.Equal("dana@example.com", Assert.Single(Store.Alerts).To);
             Assert.Single(TestGateway.Mails());
 
