@@ -135,7 +135,7 @@ namespace SelraNia.Server.Data.Dashboard {
 
         public List<Members> GetGroupMembers(long groupID, bool recursive) {
             var group = PrincipalCache.GetPrincipal(groupID) as Group;
-            return group == null ? new List<Members>() : group.Members.Select(m => new Members { ID = m.EntityID, Name = m.Name }).ToList();
+            return group == null ? new List<Members>() : group.Members.Select(m => new Members { ID = m.EntityID }).ToList();
         }
 
         public bool UseDateTime(long templateID, long? principalID) {
@@ -148,6 +148,5 @@ namespace SelraNia.Server.Data.Dashboard {
 namespace SelraNia.Server.Data.Dashboard.BusinessLogic {
     public class Members {
         public long ID { get; set; }
-        public string Name { get; set; }
     }
 }

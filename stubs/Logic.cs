@@ -37,19 +37,9 @@ namespace SelraNia.Common.Config {
 
         public CommonSessionInfo(long userID, long realUserID, bool isSystem, Version version) {
             UserID = userID;
-            RealUserID = realUserID;
-            IsSystem = isSystem;
-            Version = version;
         }
 
         public long UserID { get; }
-        public long RealUserID { get; }
-        public bool IsSystem { get; }
-        public Version Version { get; }
-
-        public static CommonSessionInfo Current {
-            get { return current; }
-        }
 
         public static void SetThreadSession(CommonSessionInfo session) {
             current = session;
@@ -249,7 +239,6 @@ namespace SelraNia.Server.Logic {
 namespace SelraNia.Server.Logic.PrincipalValidators {
     public class ABPrincipalAuthenticationRow {
         public long PrincipalID { get; set; }
-        public string Email { get; set; }
     }
 
     public class PrincipalAuthenticationDataSet {
@@ -262,7 +251,7 @@ namespace SelraNia.Server.Logic.PrincipalValidators {
         public PrincipalAuthenticationDataSet PrincipalsByEmail(string email) {
             var ds = new PrincipalAuthenticationDataSet();
             foreach (Principal p in SelraNia.Common.Config.GlobalSettings.Logic.PrincipalLogic.PrincipalsByEmail(new[] { email }, false)) {
-                ds.ABPrincipalAuthentication.Add(new ABPrincipalAuthenticationRow { PrincipalID = p.EntityID, Email = p.EmailPrimary });
+                ds.ABPrincipalAuthentication.Add(new ABPrincipalAuthenticationRow { PrincipalID = p.EntityID });
             }
             return ds;
         }
