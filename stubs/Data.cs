@@ -8,7 +8,6 @@ using System.Linq;
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Types;
-using SelraNia.Server;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.TopSql;

@@ -12,7 +12,6 @@ using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Meeting;
 using SelraNia.Common.Types;
-using SelraNia.Server;
 using SelraNia.Server.ConfigurationLibrary;
 using SelraNia.Server.Data;
 using SelraNia.Server.Logic;

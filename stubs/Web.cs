@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using SelraNia.Common.ClientDataSets;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Types;
-using SelraNia.Server;
 using SelraNia.Shared.Web.Common.Entities;
 
 #endregion

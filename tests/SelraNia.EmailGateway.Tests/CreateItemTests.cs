@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Types;
 using SelraNia.EmailGateway.Logic.Tasks;

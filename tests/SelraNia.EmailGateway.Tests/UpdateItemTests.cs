@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Linq;
 using SelraNia.Common.Entities;
 using SelraNia.Common.Types;
 using SelraNia.Server;
