@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using SelraNia.EmailGateway.Logic.Email;
+using SelraNia.EmailGateway.Logic.Errors;
 using SelraNia.EmailGateway.Logic.Tools;
 using Xunit;
 
@@ -14,6 +16,13 @@ namespace SelraNia.EmailGateway.Tests
 
             Assert.Equal(new[] { "Levi, Dana <dana@example.com>", "avi@example.com", "Noa Katz <noa@example.com>" }, list);
             Assert.Throws<ArgumentNullException>(() => EmailParser.Parse(null, ','));
+        }
+
+        [Fact]
+        public void EmptyCheckTakesAQuery()
+        {
+            ExceptionHelper.ThrowIfArgumentNullOrEmpty(Enumerable.Range(1, 2).Where(x => x > 1), "list");
+            Assert.Throws<ArgumentException>(() => ExceptionHelper.ThrowIfArgumentNullOrEmpty(Enumerable.Range(1, 2).Where(x => x > 2), "list"));
         }
 
         [Theory]

@@ -68,7 +68,7 @@ namespace SelraNia.EmailGateway.Logic.Errors
             IEnumerator enumerator = value.GetEnumerator();
             bool isEmpty = !enumerator.MoveNext();
 
-            enumerator.Reset();
+            (enumerator as IDisposable)?.Dispose();
 
             if (isEmpty)
             {
