@@ -72,14 +72,16 @@ namespace SelraNia.EmailGateway.Tests
         [Fact]
         public void ParseForFieldsFillsFieldsFromSubjectAndBody()
         {
-            TestGateway.Run(new[] { TestGateway.Mail("dana@example.com", "Customer: ACME; order", "<p>Amount: 1234</p>") },
+            // A mail without the start leaves the field as it was.
+            TestGateway.Run(new[] { TestGateway.Mail("dana@example.com", "Customer: ACME; order", "<p>Amount: 1234</p>"), TestGateway.Mail("dana@example.com", "Order 7; urgent", "<p>x</p>") },
                 ("NumberOfParseForFields", "2"),
                 ("Parse1FieldID", "101"), ("Parse1Start", "Customer: "), ("Parse1End", ";"),
                 ("Parse2FieldID", "102"), ("Parse2Start", "Amount:"), ("Parse2End", "</p>"), ("Parse2From", "Body"));
 
-            Doc task = Assert.Single(TestGateway.Created());
+            Doc task = TestGateway.Created().Single(x => x.Subject.StartsWith("Customer"));
             Assert.Equal("ACME", task.CustomFields.Single(x => x.FieldID == 101).StringValue);
             Assert.Equal(1234, task.CustomFields.Single(x => x.FieldID == 102).FloatValue);
+            Assert.Equal("", TestGateway.Created().Single(x => x.Subject.StartsWith("Order")).CustomFields.Single(x => x.FieldID == 101).StringValue);
         }
 
         [Theory]
@@ -101,6 +103,7 @@ namespace SelraNia.EmailGateway.Tests
         [Theory]
         [InlineData("TemplateCreatedBy", "[500,11{13,14}]", "103", "dana@example.com", 500, 11)]
         [InlineData("TemplateCreatedByDelegate", "[501,12,10]", "-1", "ron@example.com", 501, 12)]
+        [InlineData("TemplateCreatedByDelegate", "[501,12,10];[500,11,10]", "-1", "ron@example.com", 501, 12)]
         [InlineData("TemplateCreatedByDelegate", "[501,12,20]", "-1", "avi@example.com", 501, 12)]
         [InlineData("TemplateCreatedByDelegate", "[501,12,20]", "-1", "ron@example.com", 500, 14)]
         public void TemplateCreatedByReplacesTheCreator(string key, string value, string senderFieldId, string sender, long template, long from)
@@ -115,10 +118,21 @@ namespace SelraNia.EmailGateway.Tests
         public void SubjectIgnoreCreatesNothingAndRetries()
         {
             TestGateway.Run(new[] { TestGateway.Mail("dana@example.com", "Auto: out of office", "<p>a</p>"), TestGateway.Mail("dana@example.com", "Real one", "<p>b</p>") },
-                ("SubjectIgnore", "Out of office,Auto:"));
+                ("SubjectIgnore", "Out of office,Auto:,"));
 
             Assert.Equal("Real one (from dana@example.com)", Assert.Single(TestGateway.Created()).Subject);
             Assert.Single(TestGateway.Mails());
+        }
+
+        [Fact]
+        public void ContosoSubjectFromTheDnisAndAniTags()
+        {
+            TestGateway.Run(new[] { TestGateway.Mail("dana@example.com", "Call [DNIS=03106][ANI=0501234567]", "<p>1</p>"),
+                TestGateway.Mail("dana@example.com", "[DNIS=03107]", "<p>2</p>"), TestGateway.Mail("dana@example.com", "Hi", "<p>3</p>") },
+                ("CustomerName", "Contoso"));
+
+            Assert.Equal(new[] { " -  - ", "031 - עסקית - ", "031 - פרטית - 0501234567" }, TestGateway.Created().Select(x => x.Subject).OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Empty(TestGateway.Mails());
         }
     }
 }

@@ -458,13 +458,20 @@ namespace SelraNia.EmailGateway.Logic.Mailbox
                                 var mainUserId = Int64.Parse(splitCurrTemplate[1].Trim());
                                 var delegateUserId = Int64.Parse(splitCurrTemplate[2].Trim().TrimEnd(']').Trim());
 
-                                res[delegateUserId] = new Dictionary<Int64, Int64>
+                                if (!res.ContainsKey(delegateUserId))
                                 {
+                                    res.Add(delegateUserId, new Dictionary<Int64, Int64>
                                     {
-                                        currTemplateId,
-                                        mainUserId
-                                    }
-                                };
+                                        {
+                                            currTemplateId,
+                                            mainUserId
+                                        }
+                                    });
+                                }
+                                else if (!res[delegateUserId].ContainsKey(currTemplateId))
+                                {
+                                    res[delegateUserId].Add(currTemplateId, mainUserId);
+                                }
                             }
 
                         }

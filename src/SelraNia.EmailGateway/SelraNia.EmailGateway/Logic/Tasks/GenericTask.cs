@@ -477,7 +477,7 @@ namespace SelraNia.EmailGateway.Logic.Tasks
                 {
                     foreach (string subjectIgnore in mailbox.SubjectIgnore.Split(','))
                     {
-                        if (message.Subject.Trim().Contains(subjectIgnore.Trim())) // Subject contains any of the words -> throw exception
+                        if (subjectIgnore.Trim() != string.Empty && message.Subject.Trim().Contains(subjectIgnore.Trim())) // Subject contains any of the words -> throw exception
                         {
                             throw new Exception("Message contains subject with words defined to be ignored");
                         }
@@ -501,7 +501,7 @@ namespace SelraNia.EmailGateway.Logic.Tasks
                     trimmedSubject = trimmedSubject.TrimStart(start.ToCharArray());
                     trimmedSubject = trimmedSubject.TrimEnd(']');
 
-                    if (!string.IsNullOrEmpty(trimmedSubject))
+                    if (index != -1 && trimmedSubject.Length >= 5)
                     {
                         area = trimmedSubject.Substring(0, 3);
                         segment = trimmedSubject.Substring(3, 2);
@@ -509,8 +509,12 @@ namespace SelraNia.EmailGateway.Logic.Tasks
                     }
                         
 
-                    int numberEnds = trimmedSubject.IndexOf("[ANI=")+5;
-                    number = trimmedSubject.Substring(numberEnds, trimmedSubject.Length - numberEnds);
+                    int numberEnds = trimmedSubject.IndexOf("[ANI=");
+                    if (numberEnds != -1)
+                    {
+                        numberEnds += 5;
+                        number = trimmedSubject.Substring(numberEnds, trimmedSubject.Length - numberEnds);
+                    }
                     details.Subject = string.Format(Properties.Resources.ResourceManager.GetString("MercantilSubjectFormat"), area, segment, number);
                 }
                 else
@@ -592,6 +596,7 @@ namespace SelraNia.EmailGateway.Logic.Tasks
                             {
                                 CustomFieldStruct cfs = fieldsDic[parseForField.FieldID];                                
                                 string valueStr = GetParseForFieldValue(strToParse, parseForField);
+                                if (valueStr == null) continue; // the field keeps its value
                                 
                                 valueStr = HtmlHelper.HtmlStripTags(valueStr, false);
                                 Log.GetLog().Debug("value after strip html: " + valueStr);
@@ -788,7 +793,13 @@ namespace SelraNia.EmailGateway.Logic.Tasks
         public string GetParseForFieldValue(string str, ParseForField parseForField)
         {
             Log.GetLog().Debug("Entering GetParseForFieldValue, str: " + str + ", parseForField: " + parseForField.FieldID);
-            int startIndex = str.IndexOf(parseForField.Start) + parseForField.Start.Length;
+            int startIndex = str.IndexOf(parseForField.Start);
+            if (startIndex == -1)
+            {
+                // The text holds no start: there is nothing to parse
+                return null;
+            }
+            startIndex += parseForField.Start.Length;
             Log.GetLog().Debug("Start index = " + startIndex);
             int endIndex = -1;
             if (!string.IsNullOrEmpty(parseForField.End))
