@@ -46,14 +46,18 @@ namespace SelraNia.EmailGateway
             }
 
             int interval = ConfigTool.ReadSettings(ConfigTool.Keys.TimerInterval, 60);
+            Timer timer;
             using (var stopped = new ManualResetEventSlim())
             using (PosixSignalRegistration.Create(PosixSignal.SIGINT, x => { x.Cancel = true; stopped.Set(); }))
             using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, x => { x.Cancel = true; stopped.Set(); }))
-            using (new Timer(x => RunTasks(tasks), null, TimeSpan.Zero, TimeSpan.FromSeconds(interval)))
             {
+                timer = new Timer(x => RunTasks(tasks), null, TimeSpan.Zero, TimeSpan.FromSeconds(interval));
                 LogTool.Instance.InfoFormat("Gateway started: {0} task(s) every {1} second(s).", tasks.Count, interval);
                 stopped.Wait();
             }
+
+            // A run in progress ends before the tasks are disposed.
+            timer.DisposeAsync().AsTask().Wait();
 
             foreach (IDisposable task in tasks.OfType<IDisposable>())
             {

@@ -24,6 +24,7 @@ namespace SelraNia.EmailGateway.Tests
             }
             File.Copy(typeof(TestPlugin).Assembly.Location, Path.Combine(dir, Path.GetFileName(typeof(TestPlugin).Assembly.Location)));
             TestGateway.Patch(Path.Combine(dir, "SelraNia.EmailGateway.dll.config"), ("TimerInterval", "1"), ("ServerPlugins", "SelraNia.EmailGateway.Tests.TestPlugin,WrongPlugin"));
+            TestGateway.Patch(Path.Combine(dir, "Mailboxes/support.config"), ("DelayInSeconds", "2"));
             TestGateway.Deliver();
 
             var output = new StringBuilder();
@@ -34,7 +35,8 @@ namespace SelraNia.EmailGateway.Tests
                 process.BeginOutputReadLine();
                 Thread.Sleep(1500);
                 TestGateway.Deliver(TestGateway.Mail("dana@example.com", "Hello from the service test", "<p>Hi</p>"));
-                for (int i = 0; i < 300 && !Text(output).Contains(" created: "); i++)
+                // Stopped while the run that took the mail waits DelayInSeconds: the run ends first.
+                for (int i = 0; i < 300 && Directory.GetFiles(Path.Combine(TestGateway.Maildir, "new")).Length > 0; i++)
                 {
                     Thread.Sleep(100);
                 }
