@@ -172,6 +172,10 @@ namespace SelraNia.EmailGateway.Logic.Mailbox
             culture = ConfigTool.ReadSettings<string>(configPath, "Culture", "he-IL");
             ExceptionHelper.ThrowIfArgumentNull(Culture,"Culture" );
 
+            resizeImageRatio = ConfigTool.ReadSettings<int>(configPath, "ResizeImageRatio", 0);
+            resizeImageMinimalSize = ConfigTool.ReadSettings<int>(configPath, "ResizeImageMinimalSize", 0);
+            resizeImageNewExtension = ConfigTool.ReadSettings<string>(configPath, "ResizeImageNewExtension");
+
             properties = ReadProperties(ConfigTool.ReadSettings<string>(configPath, "Properties", string.Empty));
 
             if ((defaultUserId == 0) && (defaultTypeId == 0))

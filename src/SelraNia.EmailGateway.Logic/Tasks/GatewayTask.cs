@@ -864,6 +864,18 @@ namespace SelraNia.EmailGateway.Logic.Tasks
 
             if (disposing)
             {
+                // Close the connections that NoDisconnection keeps open
+                foreach (IMailbox mailbox in this.mailboxes)
+                {
+                    try
+                    {
+                        mailbox.Protocol.Disconnect();
+                    }
+                    catch
+                    {
+                    }
+                }
+
                 this.mailboxes.Clear();
                 this.attempts.Clear();
                 this.plugins.Clear();

@@ -127,7 +127,7 @@ namespace SelraNia.EmailGateway.Logic.Tools
       }
       else
       {
-        log = LogManager.GetLogger(assembly.GetType());
+        log = LogManager.GetLogger(assembly.GetName().Name);
         XmlConfigurator.Configure();
       }
       return log;
