@@ -130,12 +130,12 @@ namespace SelraNia.EmailGateway.Logic.Mailbox
             var templateCreatedByStr = ConfigTool.ReadSettings<string>(configPath, "TemplateCreatedBy", string.Empty);
             ExceptionHelper.ThrowIfArgumentNull(templateCreatedByStr, "TemplateCreatedBy");
 
-            templateCreatedBy = CreateCreatebByDic(templateCreatedByStr);
+            templateCreatedBy = CreateCreatedByDic(templateCreatedByStr);
 
             var templateCreatedByDelegateStr = ConfigTool.ReadSettings<string>(configPath, "TemplateCreatedByDelegate", string.Empty);
             ExceptionHelper.ThrowIfArgumentNull(templateCreatedByDelegateStr, "TemplateCreatedByDelegate");
 
-            templateCreatedByDelegate = CreateCreatebByDelegateDic(templateCreatedByDelegateStr);
+            templateCreatedByDelegate = CreateCreatedByDelegateDic(templateCreatedByDelegateStr);
 
             numberOfParseForFields = ConfigTool.ReadSettings<int>(configPath, "NumberOfParseForFields",0);
 
@@ -378,7 +378,7 @@ namespace SelraNia.EmailGateway.Logic.Mailbox
 
         #region Private Methods
 
-        private Dictionary<Int64, Dictionary<Int64, Int64>> CreateCreatebByDic(string templateCreatedByStr)
+        private Dictionary<Int64, Dictionary<Int64, Int64>> CreateCreatedByDic(string templateCreatedByStr)
         {
             var res = new Dictionary<Int64, Dictionary<Int64, Int64>>();
 
@@ -409,12 +409,12 @@ namespace SelraNia.EmailGateway.Logic.Mailbox
                                         })[1].Trim());
                                 var currUserId = Int64.Parse(splitCurrTemplate[0].Split(',')[1].Trim());
 
-                                var stepId1s = splitCurrTemplate[1].TrimEnd('}').Split(',');
-                                foreach (var currStepId1 in stepId1s)
+                                var fromUserIds = splitCurrTemplate[1].TrimEnd('}').Split(',');
+                                foreach (var currFromUserId in fromUserIds)
                                 {
-                                    if (!res.ContainsKey(Int64.Parse(currStepId1)))
+                                    if (!res.ContainsKey(Int64.Parse(currFromUserId)))
                                     {
-                                        res.Add(Int64.Parse(currStepId1), new Dictionary<Int64, Int64>
+                                        res.Add(Int64.Parse(currFromUserId), new Dictionary<Int64, Int64>
                                         {
                                             {
                                                 currTemplateId,
@@ -422,9 +422,9 @@ namespace SelraNia.EmailGateway.Logic.Mailbox
                                             }
                                         });
                                     }
-                                    else if (!res[Int64.Parse(currStepId1)].ContainsKey(currTemplateId))
+                                    else if (!res[Int64.Parse(currFromUserId)].ContainsKey(currTemplateId))
                                     {
-                                        res[Int64.Parse(currStepId1)].Add(currTemplateId, currUserId);
+                                        res[Int64.Parse(currFromUserId)].Add(currTemplateId, currUserId);
                                     }
                                 }
                             }
@@ -441,7 +441,7 @@ namespace SelraNia.EmailGateway.Logic.Mailbox
 
         }
 
-        private Dictionary<Int64, Dictionary<Int64, Int64>> CreateCreatebByDelegateDic(string templateCreatedByDelegateStr)
+        private Dictionary<Int64, Dictionary<Int64, Int64>> CreateCreatedByDelegateDic(string templateCreatedByDelegateStr)
         {
             var res = new Dictionary<Int64, Dictionary<Int64, Int64>> ();
 
