@@ -47,7 +47,7 @@ namespace SelraNia.EmailGateway.Logic.Tasks
 
         static GenericTask()
         {
-            _version = new GenericTask().GetType().Assembly.GetName().Version;
+            _version = typeof(GenericTask).Assembly.GetName().Version;
         }
 
         protected override void ProcessMessage(IMailbox mailbox, EmailMessage message)
@@ -665,7 +665,7 @@ namespace SelraNia.EmailGateway.Logic.Tasks
                     resTaskID = newTaskDoc.EntityID;
 
                     //insert all pre setted template attachments
-                    List<string> whiteListArr = ConfigTool.ReadSettings("AttachmentsWhiteList", "").Replace(" ", "").ToLower().Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries).ToList(); ;
+                    List<string> whiteListArr = ConfigTool.ReadSettings("AttachmentsWhiteList", "").Replace(" ", "").ToLower().Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
                     if (template.Attachments != null)
                     {
@@ -729,8 +729,8 @@ namespace SelraNia.EmailGateway.Logic.Tasks
             int originalHeight = originalImage.Height;
             LogTool.Instance.DebugFormat("Helper.Resize: originalWidth: {0} ; originalHeight: {1})", originalWidth, originalHeight);
             // Figure out the ratio
-            double ratioX = (double)w / (double)originalWidth;
-            double ratioY = (double)h / (double)originalHeight;
+            double ratioX = (double)w / originalWidth;
+            double ratioY = (double)h / originalHeight;
             // use whichever multiplier is smaller
             double ratio = ratioX < ratioY ? ratioX : ratioY;
 
@@ -777,7 +777,7 @@ namespace SelraNia.EmailGateway.Logic.Tasks
             }
             else
             {
-                List<string> attachmentNameArr = attachmentName.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries).ToList(); ;
+                List<string> attachmentNameArr = attachmentName.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 if (attachmentNameArr != null && attachmentNameArr.Count > 0)
                 {
                     string ext = attachmentNameArr[attachmentNameArr.Count - 1];
@@ -1020,7 +1020,7 @@ namespace SelraNia.EmailGateway.Logic.Tasks
                     {
                         LogTool.Instance.Debug(String.Format("HandleActionDocPublish - setting user id {0} as from user in doc {1}", toUpdateFromUserId, child.EntityID));
 
-                        CDocDataSet cds = DataUtil.ConvertToClientDocDataSet(child); ;
+                        CDocDataSet cds = DataUtil.ConvertToClientDocDataSet(child);
                         CDocHelper.SetFromUser(cds, toUpdateFromUserId);
                         cds.PrimaryDoc.Status = (int)StatusEnum.NotStarted;
                         docs.Add(cds);
@@ -1401,7 +1401,7 @@ namespace SelraNia.EmailGateway.Logic.Tasks
                 {
                     List<long> UserIDs = CollectUsers(value, f.Name, -1, mailbox, message);
                     List<long> multiIds = new List<long>();
-                    Boolean is_multi_select_user_field = (int.Parse(f.GetProperty("AB_User", "ismultiselect", "0")) == 1) ? true : false;
+                    Boolean is_multi_select_user_field = int.Parse(f.GetProperty("AB_User", "ismultiselect", "0")) == 1;
                     string strMulti = "";
                     string currSep = "";
                     // collect all multi user id's in to multi ids
@@ -1472,15 +1472,11 @@ namespace SelraNia.EmailGateway.Logic.Tasks
         {
             List<long> lookupIDs = new List<long>();
             string[] arrValues = values.Split(new char[] { ',' });
-            using (IEnumerator<LookupValue> e = DocCommands.GetLookupFields(f).GetEnumerator())
+            foreach (LookupValue lookupValue in DocCommands.GetLookupFields(f))
             {
-                while (e.MoveNext())
+                if (Array.Find<String>(arrValues, v => v.Equals(lookupValue.Value)) != null)
                 {
-                    LookupValue lookupValue = e.Current;
-                    if (Array.Find<String>(arrValues, v => v.Equals(lookupValue.Value)) != null)
-                    {
-                        lookupIDs.Add(lookupValue.EntityID);
-                    }
+                    lookupIDs.Add(lookupValue.EntityID);
                 }
             }
             return lookupIDs;
