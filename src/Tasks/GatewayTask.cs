@@ -22,7 +22,7 @@ using SelraNia.Server.Logic;
 namespace SelraNia.EmailGateway.Logic.Tasks
 {
     /// <summary>
-    /// Represents a simple email-g-way task.
+    /// Represents a simple email gateway task.
     /// </summary>
     public abstract class GatewayTask : IGatewayTask, IDisposable
     {
